@@ -225,6 +225,7 @@ namespace BrineVik.FrameTruth
 
         private async Task<object> RunAudit()
         {
+            if (IsStoreEdition) return RunNativeAudit();
             return await Task.Run(delegate {
                 var script = Path.Combine(appFolder, "FrameTruth.ps1");
                 // Bypass applies only to this child process, so the bundled script runs whatever
