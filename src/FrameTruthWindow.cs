@@ -241,12 +241,12 @@ namespace BrineVik.FrameTruth
                     // applies only after the script has closed its output.
                     if (!process.WaitForExit(60000)) { process.Kill(); throw new Exception("The computer scan timed out."); }
                     if (process.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(error) ? "The PC audit failed." : error.Trim());
-                    // The script may print text before the JSON, so the payload is cut off at the
-                    // last closing brace. Text before the JSON is not stripped here, and a leading
-                    // banner would make deserialization fail.
+                    // The script may print text before or after the JSON, so the payload is taken
+                    // from the first opening brace to the last closing brace.
+                    int start = output.IndexOf('{');
                     int brace = output.LastIndexOf('}');
-                    if (brace < 0) throw new Exception("The audit result could not be read.");
-                    var audit = json.DeserializeObject(output.Substring(0, brace + 1));
+                    if (start < 0 || brace < start) throw new Exception("The audit result could not be read.");
+                    var audit = json.DeserializeObject(output.Substring(start, brace - start + 1));
                     return new Dictionary<string, object> { { "audit", audit }, { "name", "Fresh Windows PC audit" } };
                 }
             });

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Diagnostics;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BrineVik.FrameTruth.Tests
@@ -13,6 +15,13 @@ namespace BrineVik.FrameTruth.Tests
     public class FrameTruthWindowTests
     {
         private static readonly Type Window = Type.GetType("BrineVik.FrameTruth.FrameTruthWindow, FrameTruth", true);
+
+        static FrameTruthWindowTests()
+        {
+            // No message loop runs here, so a window must not take over the test thread's
+            // synchronization context, or the window's awaits would never resume.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        }
 
         internal static object Call(object window, string name, params object[] args)
         {
@@ -56,6 +65,40 @@ namespace BrineVik.FrameTruth.Tests
             var drives = (List<object>)((Dictionary<string, object>)audit["system"])["drives"];
             Assert.NotEmpty(drives);
             Assert.All(drives, drive => Assert.InRange(Convert.ToDouble(((Dictionary<string, object>)drive)["free_percent"]), 0, 100));
+        }
+
+        private static IEnumerable<string> Keys(object value, string path = "")
+        {
+            var section = value as Dictionary<string, object>;
+            return section == null ? Enumerable.Empty<string>() : section.SelectMany(pair => new[] { path + pair.Key }.Concat(Keys(pair.Value, path + pair.Key + ".")));
+        }
+
+        [Fact]
+        public async Task FullScanGivesTheStoreSafeScansShapeFromThisMachine()
+        {
+            object window = NewWindow();
+            var result = (Dictionary<string, object>)await (Task<object>)Call(window, "RunAudit");
+            Assert.Equal("Fresh Windows PC audit", result["name"]);
+            var audit = (Dictionary<string, object>)result["audit"];
+            Assert.Equal("frame-truth-audit-v1", audit["schema"]);
+            Assert.Equal(Keys(((Dictionary<string, object>)Call(window, "RunNativeAudit"))["audit"]).OrderBy(key => key), Keys(audit).OrderBy(key => key));
+            Assert.True(((object[])((Dictionary<string, object>)audit["health"])["findings"]).Length >= 2);
+            Assert.NotEmpty((object[])audit["top_processes"]);
+            Assert.Equal("Balanced", ((Dictionary<string, object>)audit["system"])["active_power_plan"]);
+        }
+
+        [Fact]
+        public async Task SupportedActionPreviewsAppliesAndRestoresThePowerPlan()
+        {
+            Process.Start("powercfg", "/setactive a1841308-3541-4fab-bc81-f71556f20b4a").WaitForExit();
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrineVik", "Frame Truth", "power-plan-backup.txt"));
+            object window = NewWindow();
+            Func<string, Task<Dictionary<string, object>>> run = async action => (Dictionary<string, object>)await (Task<object>)Call(window, "RunSupportedAction", new Dictionary<string, object> { { "action", action } });
+            Assert.Equal("Power saver", (await run("preview"))["active_plan"]);
+            Assert.Equal("High performance", (await run("apply"))["active_plan"]);
+            Assert.Equal("Power saver", (await run("restore"))["active_plan"]);
+            Assert.Equal("Unsupported optimization action.", (await Assert.ThrowsAsync<Exception>(() => run("overclock"))).Message);
+            Process.Start("powercfg", "/setactive 381b4222-f694-41f0-9685-ff5bb260df2e").WaitForExit();
         }
 
         [Fact]
