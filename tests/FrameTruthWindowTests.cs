@@ -102,6 +102,16 @@ namespace BrineVik.FrameTruth.Tests
         }
 
         [Fact]
+        public void BuiltProgramPassesItsSelfTest()
+        {
+            string result = Path.GetTempFileName();
+            string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrameTruth.exe");
+            using (Process run = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" --smoke-test \"" + result + "\"") { UseShellExecute = false }))
+                Assert.True(run.WaitForExit(120000), "The self-test did not end within two minutes.");
+            Assert.Equal("passed", File.ReadAllText(result));
+        }
+
+        [Fact]
         public void TrustGateTakesOnlyTheAppHostOverHttpsOnItsDefaultPort()
         {
             Assert.True((bool)Call(null, "IsTrustedAppUri", "https://APP.frametruth.local/x"));
