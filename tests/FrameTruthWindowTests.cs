@@ -5,6 +5,7 @@ using System.Linq;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BrineVik.FrameTruth.Tests
@@ -20,7 +21,7 @@ namespace BrineVik.FrameTruth.Tests
         {
             // No message loop runs here, so a window must not take over the test thread's
             // synchronization context, or the window's awaits would never resume.
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
         }
 
         internal static object Call(object window, string name, params object[] args)
@@ -32,6 +33,106 @@ namespace BrineVik.FrameTruth.Tests
         internal static object NewWindow()
         {
             return Activator.CreateInstance(Window, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { null }, null);
+        }
+
+        /// <summary>
+        /// Calls a dialog job while a timer on the same thread answers Mono's file dialog with
+        /// fileName, as a user would: the file name typed in, then Open.
+        /// </summary>
+        internal static object WithDialogAnswer(string fileName, Func<object> job)
+        {
+            using (var timer = new Timer { Interval = 200 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form dialog in Application.OpenForms)
+                    {
+                        if (!dialog.Modal) continue;
+                        Find(dialog, control => control is ComboBox && ((ComboBox)control).DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+                        timer.Stop();
+                        // Open closes the dialog, so nothing is walked after the click.
+                        ((Button)Find(dialog, control => control is Button && control.Text.Replace("&", "") == "Open")).PerformClick();
+                        return;
+                    }
+                };
+                timer.Start();
+                return job();
+            }
+        }
+
+        private static Control Find(Control parent, Func<Control, bool> match)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                Control found = match(control) ? control : Find(control, match);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        private static string TempFile(string name, long length, string text = null)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "frame-truth-tests", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            if (text != null) File.WriteAllText(path, text);
+            else using (var file = File.Create(path)) file.SetLength(length);
+            return path;
+        }
+
+        private static string Refusal(Func<object> job)
+        {
+            return Assert.ThrowsAny<Exception>(job).Message;
+        }
+
+        [Fact]
+        public void ChooseAuditLoadsAValidAuditAndRefusesOthers()
+        {
+            object window = NewWindow();
+            string valid = TempFile("saved.json", 0, "{\"schema\":\"frame-truth-audit-v1\",\"memory\":{},\"games\":[],\"warnings\":[]}");
+            var chosen = (Dictionary<string, object>)WithDialogAnswer(valid, () => Call(window, "ChooseAudit"));
+            Assert.Equal("saved.json", chosen["name"]);
+            Assert.Equal("frame-truth-audit-v1", ((Dictionary<string, object>)chosen["audit"])["schema"]);
+            string other = TempFile("other.json", 0, "{\"schema\":\"frame-truth-audit-v2\",\"memory\":{},\"games\":[],\"warnings\":[]}");
+            Assert.Equal("The selected file is not a valid Frame Truth audit.", Refusal(() => WithDialogAnswer(other, () => Call(window, "ChooseAudit"))));
+            string large = TempFile("large.json", 10485761);
+            Assert.Equal("The audit file is larger than 10 MB.", Refusal(() => WithDialogAnswer(large, () => Call(window, "ChooseAudit"))));
+        }
+
+        [Fact]
+        public void ChoosePresentMonRefusesWhatFailsItsChecksAndKeepsTheEarlierChoice()
+        {
+            object window = NewWindow();
+            FieldInfo chosen = Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance);
+            chosen.SetValue(window, "/earlier/PresentMon.exe");
+            Assert.StartsWith("Choose an official PresentMon console executable", Refusal(() => WithDialogAnswer(TempFile("Game.exe", 200 * 1024), () => Call(window, "ChoosePresentMon"))));
+            Assert.Equal("The selected PresentMon executable has an unexpected size.", Refusal(() => WithDialogAnswer(TempFile("PresentMon-small.exe", 1024), () => Call(window, "ChoosePresentMon"))));
+            Assert.Equal("PresentMon must have a valid Intel Authenticode signature.", Refusal(() => WithDialogAnswer(TempFile("PresentMon-2.3.exe", 200 * 1024), () => Call(window, "ChoosePresentMon"))));
+            Assert.Equal("/earlier/PresentMon.exe", chosen.GetValue(window));
+        }
+
+        [Fact]
+        public async Task CaptureNeedsAChosenPresentMonAndAPlainProcessName()
+        {
+            object window = NewWindow();
+            Assert.Equal("Choose the official PresentMon console executable first.", (await Assert.ThrowsAsync<Exception>(() => (Task<object>)Call(window, "RunPresentMonCapture", (object)null))).Message);
+            Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, TempFile("PresentMon.exe", 0));
+            var options = new Dictionary<string, object> { { "processName", "games/game.exe" } };
+            Assert.StartsWith("The optional process name must be", (await Assert.ThrowsAsync<Exception>(() => (Task<object>)Call(window, "RunPresentMonCapture", options))).Message);
+        }
+
+        [Fact]
+        public async Task CaptureRecordsAtLeastThirtySecondsOfFrames()
+        {
+            object window = NewWindow();
+            string presentMon = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "bin", "PresentMon.exe"));
+            // Set as the signature check sets it once it passes; the stand-in is never signed.
+            Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, presentMon);
+            var capture = (Dictionary<string, object>)await (Task<object>)Call(window, "RunPresentMonCapture", new Dictionary<string, object> { { "seconds", 5 } });
+            Assert.StartsWith("FrameTruth-", (string)capture["name"]);
+            Assert.Contains(Path.Combine("Frame Truth", "Captures"), (string)capture["path"]);
+            string[] rows = ((string)capture["csv"]).Trim().Split('\n');
+            Assert.Equal("Application,ProcessID,TimeInSeconds,MsBetweenPresents", rows[0]);
+            Assert.True(double.Parse(rows.Last().Split(',')[2]) >= 30);
         }
 
         private static double MeminfoMb(string name)
