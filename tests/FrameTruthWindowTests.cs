@@ -16,6 +16,7 @@ namespace BrineVik.FrameTruth.Tests
     public class FrameTruthWindowTests
     {
         private static readonly Type Window = Type.GetType("BrineVik.FrameTruth.FrameTruthWindow, FrameTruth", true);
+        private static readonly FieldInfo ChosenPresentMon = Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance);
 
         static FrameTruthWindowTests()
         {
@@ -24,13 +25,13 @@ namespace BrineVik.FrameTruth.Tests
             WindowsFormsSynchronizationContext.AutoInstall = false;
         }
 
-        internal static object Call(object window, string name, params object[] args)
+        private static object Call(object window, string name, params object[] args)
         {
             try { return Window.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(window, args); }
             catch (TargetInvocationException error) { throw error.InnerException; }
         }
 
-        internal static object NewWindow()
+        private static object NewWindow()
         {
             return Activator.CreateInstance(Window, BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { null }, null);
         }
@@ -39,7 +40,7 @@ namespace BrineVik.FrameTruth.Tests
         /// Calls a dialog job while a timer on the same thread answers Mono's file dialog with
         /// fileName, as a user would: the file name typed in, then Open.
         /// </summary>
-        internal static object WithDialogAnswer(string fileName, Func<object> job)
+        private static object WithDialogAnswer(string fileName, Func<object> job)
         {
             using (var timer = new Timer { Interval = 200 })
             {
@@ -102,12 +103,11 @@ namespace BrineVik.FrameTruth.Tests
         public void ChoosePresentMonRefusesWhatFailsItsChecksAndKeepsTheEarlierChoice()
         {
             object window = NewWindow();
-            FieldInfo chosen = Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance);
-            chosen.SetValue(window, "/earlier/PresentMon.exe");
+            ChosenPresentMon.SetValue(window, "/earlier/PresentMon.exe");
             Assert.StartsWith("Choose an official PresentMon console executable", Refusal(() => WithDialogAnswer(TempFile("Game.exe", 200 * 1024), () => Call(window, "ChoosePresentMon"))));
             Assert.Equal("The selected PresentMon executable has an unexpected size.", Refusal(() => WithDialogAnswer(TempFile("PresentMon-small.exe", 1024), () => Call(window, "ChoosePresentMon"))));
             Assert.Equal("PresentMon must have a valid Intel Authenticode signature.", Refusal(() => WithDialogAnswer(TempFile("PresentMon-2.3.exe", 200 * 1024), () => Call(window, "ChoosePresentMon"))));
-            Assert.Equal("/earlier/PresentMon.exe", chosen.GetValue(window));
+            Assert.Equal("/earlier/PresentMon.exe", ChosenPresentMon.GetValue(window));
         }
 
         [Fact]
@@ -115,7 +115,7 @@ namespace BrineVik.FrameTruth.Tests
         {
             object window = NewWindow();
             Assert.Equal("Choose the official PresentMon console executable first.", (await Assert.ThrowsAsync<Exception>(() => (Task<object>)Call(window, "RunPresentMonCapture", (object)null))).Message);
-            Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, TempFile("PresentMon.exe", 0));
+            ChosenPresentMon.SetValue(window, TempFile("PresentMon.exe", 0));
             var options = new Dictionary<string, object> { { "processName", "games/game.exe" } };
             Assert.StartsWith("The optional process name must be", (await Assert.ThrowsAsync<Exception>(() => (Task<object>)Call(window, "RunPresentMonCapture", options))).Message);
         }
@@ -126,7 +126,7 @@ namespace BrineVik.FrameTruth.Tests
             object window = NewWindow();
             string presentMon = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "bin", "PresentMon.exe"));
             // Set as the signature check sets it once it passes; the stand-in is never signed.
-            Window.GetField("presentMonExecutable", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(window, presentMon);
+            ChosenPresentMon.SetValue(window, presentMon);
             var capture = (Dictionary<string, object>)await (Task<object>)Call(window, "RunPresentMonCapture", new Dictionary<string, object> { { "seconds", 5 } });
             Assert.StartsWith("FrameTruth-", (string)capture["name"]);
             Assert.Contains(Path.Combine("Frame Truth", "Captures"), (string)capture["path"]);

@@ -297,25 +297,22 @@ namespace Microsoft.Web.WebView2.Core
 
         private async void OnBindingCalled(Dictionary<string, object> parameters)
         {
-            Dictionary<string, object> call = json.Deserialize<Dictionary<string, object>>(Convert.ToString(parameters["payload"]));
-            string kind = Convert.ToString(call["kind"]);
-            string value = Convert.ToString(call["json"]);
-            if (kind == "open")
+            // A malformed call, or one from a document that is already gone, is dropped.
+            try
             {
-                OnUiThread(delegate { NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = value }); });
-                return;
+                Dictionary<string, object> call = json.Deserialize<Dictionary<string, object>>(Convert.ToString(parameters["payload"]));
+                string value = Convert.ToString(call["json"]);
+                if (Convert.ToString(call["kind"]) == "open")
+                {
+                    OnUiThread(delegate { NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = value }); });
+                    return;
+                }
+                // The source is read from the calling document itself, which page script cannot fake.
+                Dictionary<string, object> location = await Send("Runtime.evaluate", new { expression = "location.href", contextId = parameters["executionContextId"], returnByValue = true });
+                string source = Convert.ToString(((Dictionary<string, object>)location["result"])["value"]);
+                OnUiThread(delegate { WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = source, WebMessageAsJson = value }); });
             }
-            // The source is read from the calling document itself, which page script cannot fake.
-            string source;
-            try { source = await ExecuteIn(parameters["executionContextId"], "location.href"); }
-            catch (Exception) { return; }
-            OnUiThread(delegate { WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Source = source, WebMessageAsJson = value }); });
-        }
-
-        private async Task<string> ExecuteIn(object contextId, string expression)
-        {
-            Dictionary<string, object> reply = await Send("Runtime.evaluate", new { expression, contextId, returnByValue = true });
-            return Convert.ToString(((Dictionary<string, object>)reply["result"])["value"]);
+            catch (Exception) { }
         }
 
         private void OnUiThread(MethodInvoker action)
