@@ -93,6 +93,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly Dictionary<int, TaskCompletionSource<Dictionary<string, object>>> pending = new Dictionary<int, TaskCompletionSource<Dictionary<string, object>>>();
         private readonly SemaphoreSlim sending = new SemaphoreSlim(1);
         private int sequence;
+        private object windowId;
         private string mappedHost;
         private string mappedFolder;
 
@@ -141,6 +142,7 @@ namespace Microsoft.Web.WebView2.Core
                 await core.Send("Runtime.addBinding", new { name = Binding });
                 await core.AddScriptToExecuteOnDocumentCreatedAsync(WebViewScript);
                 await core.Send("Fetch.enable", new { patterns = new[] { new { urlPattern = "*" } } });
+                core.windowId = (await core.Send("Browser.getWindowForTarget"))["windowId"];
                 return core;
             }
             catch
@@ -180,14 +182,9 @@ namespace Microsoft.Web.WebView2.Core
             Post("Page.navigate", new { url = uri });
         }
 
-        internal async void Place(System.Drawing.Rectangle screen)
+        internal void Place(System.Drawing.Rectangle screen)
         {
-            try
-            {
-                Dictionary<string, object> window = await Send("Browser.getWindowForTarget");
-                await Send("Browser.setWindowBounds", new { windowId = window["windowId"], bounds = new { left = screen.X, top = screen.Y, width = screen.Width, height = screen.Height } });
-            }
-            catch (Exception) { }
+            Post("Browser.setWindowBounds", new { windowId, bounds = new { left = screen.X, top = screen.Y, width = screen.Width, height = screen.Height } });
         }
 
         internal void Close()
