@@ -235,11 +235,13 @@ namespace BrineVik.FrameTruth
                     RedirectStandardOutput = true, RedirectStandardError = true
                 };
                 using (var process = Process.Start(info)) {
-                    string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
-                    // Both streams are read to end before WaitForExit, so the 60 second limit
-                    // applies only after the script has closed its output.
+                    // Both streams are read at once while the 60 second limit runs, so neither a
+                    // full pipe nor a script that never closes its output can outlast it.
+                    Task<string> outputReading = process.StandardOutput.ReadToEndAsync();
+                    Task<string> errorReading = process.StandardError.ReadToEndAsync();
                     if (!process.WaitForExit(60000)) { process.Kill(); throw new Exception("The computer scan timed out."); }
+                    string output = outputReading.Result;
+                    string error = errorReading.Result;
                     if (process.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(error) ? "The PC audit failed." : error.Trim());
                     // The script may print text before or after the JSON, so the payload is taken
                     // from the first opening brace to the last closing brace.
@@ -474,10 +476,11 @@ namespace BrineVik.FrameTruth
             await Task.Run(delegate {
                 ProcessStartInfo info = new ProcessStartInfo(presentMonExecutable, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
                 using (Process process = Process.Start(info)) {
-                    string error = process.StandardError.ReadToEnd();
+                    Task<string> errorReading = process.StandardError.ReadToEndAsync();
                     // The wait allows the capture length plus 30 seconds. For example, a 60 second
                     // capture may run for up to 90 seconds before it is killed.
                     if (!process.WaitForExit((seconds + 30) * 1000)) { process.Kill(); throw new Exception("PresentMon capture timed out."); }
+                    string error = errorReading.Result;
                     if (process.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(error) ? "PresentMon capture failed." : error.Trim());
                 }
             });
@@ -500,9 +503,11 @@ namespace BrineVik.FrameTruth
             return await Task.Run(delegate {
                 ProcessStartInfo info = new ProcessStartInfo("powershell.exe", arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 using (Process process = Process.Start(info)) {
-                    string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    Task<string> outputReading = process.StandardOutput.ReadToEndAsync();
+                    Task<string> errorReading = process.StandardError.ReadToEndAsync();
                     if (!process.WaitForExit(30000)) { process.Kill(); throw new Exception("The supported action timed out."); }
+                    string output = outputReading.Result;
+                    string error = errorReading.Result;
                     if (process.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(error) ? "The supported action failed." : error.Trim());
                     // The JSON is taken from the first opening brace to the last closing brace, so
                     // text printed before or after it is ignored.

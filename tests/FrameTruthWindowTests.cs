@@ -80,6 +80,30 @@ namespace BrineVik.FrameTruth.Tests
             return path;
         }
 
+        private static string StandIn(string name)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "bin", name));
+        }
+
+        /// <summary>
+        /// Runs job with a powershell.exe first on PATH that writes 200 KB to standard error and a
+        /// line of text before the real script's output, as a chatty machine may.
+        /// </summary>
+        private static T WithNoisyPowerShell<T>(Func<Task<T>> job)
+        {
+            string script = TempFile(Path.Combine("noisy", "powershell.exe"), 0, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x >&2\necho Starting\nexec \"" + StandIn("powershell.exe") + "\" \"$@\"\n");
+            Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(script) + ":" + path);
+            try
+            {
+                Task<T> run = job();
+                Assert.True(run.Wait(50000), "The script's output was not read within 50 seconds.");
+                return run.Result;
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
         private static string Refusal(Func<object> job)
         {
             return Assert.ThrowsAny<Exception>(job).Message;
@@ -124,9 +148,8 @@ namespace BrineVik.FrameTruth.Tests
         public async Task CaptureRecordsAtLeastThirtySecondsOfFrames()
         {
             object window = NewWindow();
-            string presentMon = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "bin", "PresentMon.exe"));
             // Set as the signature check sets it once it passes; the stand-in is never signed.
-            ChosenPresentMon.SetValue(window, presentMon);
+            ChosenPresentMon.SetValue(window, StandIn("PresentMon.exe"));
             var capture = (Dictionary<string, object>)await (Task<object>)Call(window, "RunPresentMonCapture", new Dictionary<string, object> { { "seconds", 5 } });
             Assert.StartsWith("FrameTruth-", (string)capture["name"]);
             Assert.Contains(Path.Combine("Frame Truth", "Captures"), (string)capture["path"]);
@@ -186,6 +209,8 @@ namespace BrineVik.FrameTruth.Tests
             Assert.True(((object[])((Dictionary<string, object>)audit["health"])["findings"]).Length >= 2);
             Assert.NotEmpty((object[])audit["top_processes"]);
             Assert.Equal("Balanced", ((Dictionary<string, object>)audit["system"])["active_power_plan"]);
+            var noisy = (Dictionary<string, object>)WithNoisyPowerShell(() => (Task<object>)Call(window, "RunAudit"));
+            Assert.Equal("frame-truth-audit-v1", ((Dictionary<string, object>)noisy["audit"])["schema"]);
         }
 
         [Fact]
@@ -196,6 +221,7 @@ namespace BrineVik.FrameTruth.Tests
             object window = NewWindow();
             Func<string, Task<Dictionary<string, object>>> run = async action => (Dictionary<string, object>)await (Task<object>)Call(window, "RunSupportedAction", new Dictionary<string, object> { { "action", action } });
             Assert.Equal("Power saver", (await run("preview"))["active_plan"]);
+            Assert.Equal(true, WithNoisyPowerShell(() => run("preview"))["what_if"]);
             Assert.Equal("High performance", (await run("apply"))["active_plan"]);
             Assert.Equal("Power saver", (await run("restore"))["active_plan"]);
             Assert.Equal("Unsupported optimization action.", (await Assert.ThrowsAsync<Exception>(() => run("overclock"))).Message);
