@@ -143,6 +143,9 @@ namespace BrineVik.FrameTruth
             }
             catch (Exception error)
             {
+                // A self-test reports a failed start in its result file and exits, so no message
+                // box waits for a user who is not there.
+                if (!string.IsNullOrWhiteSpace(smokeResultPath)) { File.WriteAllText(smokeResultPath, "failed: " + error.Message); Application.Exit(); return; }
                 MessageBox.Show(
                     "Frame Truth could not start. Make sure Microsoft Edge WebView2 Runtime is installed and keep the extracted app folder together.\n\n" + error.Message,
                     "Frame Truth", MessageBoxButtons.OK, MessageBoxIcon.Error);

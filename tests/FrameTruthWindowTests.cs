@@ -228,14 +228,23 @@ namespace BrineVik.FrameTruth.Tests
             Process.Start("powercfg", "/setactive 381b4222-f694-41f0-9685-ff5bb260df2e").WaitForExit();
         }
 
+        private static string SelfTest(string folder)
+        {
+            string result = Path.GetTempFileName();
+            string program = Path.Combine(folder, "FrameTruth.exe");
+            using (Process run = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" --smoke-test \"" + result + "\"") { UseShellExecute = false }))
+                Assert.True(run.WaitForExit(120000), "The self-test did not end within two minutes.");
+            return File.ReadAllText(result);
+        }
+
         [Fact]
         public void BuiltProgramPassesItsSelfTest()
         {
-            string result = Path.GetTempFileName();
-            string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FrameTruth.exe");
-            using (Process run = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" --smoke-test \"" + result + "\"") { UseShellExecute = false }))
-                Assert.True(run.WaitForExit(120000), "The self-test did not end within two minutes.");
-            Assert.Equal("passed", File.ReadAllText(result));
+            Assert.Equal("passed", SelfTest(AppDomain.CurrentDomain.BaseDirectory));
+            // Without the app folder the page cannot load, and the self-test still reports.
+            string alone = Path.GetDirectoryName(TempFile(Path.Combine("no-app", "FrameTruth.exe"), 0));
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)) File.Copy(file, Path.Combine(alone, Path.GetFileName(file)), true);
+            Assert.StartsWith("failed: WebView navigation failed", SelfTest(alone));
         }
 
         [Fact]

@@ -96,6 +96,8 @@ namespace Microsoft.Web.WebView2.Core
         private object windowId;
         private string mappedHost;
         private string mappedFolder;
+        // A document the mapped folder lacks was answered with 404, so its load is not a success.
+        private bool documentMissing;
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
@@ -251,7 +253,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (method == "Fetch.requestPaused") OnRequestPaused(parameters);
             else if (method == "Runtime.bindingCalled" && Convert.ToString(parameters["name"]) == Binding) OnBindingCalled(parameters);
-            else if (method == "Page.loadEventFired") OnUiThread(delegate { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = true }); });
+            else if (method == "Page.loadEventFired") OnUiThread(delegate { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = !documentMissing }); });
         }
 
         private void OnRequestPaused(Dictionary<string, object> parameters)
@@ -269,27 +271,28 @@ namespace Microsoft.Web.WebView2.Core
                 var args = new CoreWebView2NavigationStartingEventArgs { Uri = url };
                 NavigationStarting?.Invoke(this, args);
                 if (args.Cancel) Post("Fetch.failRequest", new { requestId, errorReason = "Aborted" });
-                else Answer(requestId, url);
+                else documentMissing = !Answer(requestId, url);
             });
         }
 
-        private void Answer(string requestId, string url)
+        private bool Answer(string requestId, string url)
         {
             Uri uri = new Uri(url);
             if (mappedFolder == null || !string.Equals(uri.Host, mappedHost, StringComparison.OrdinalIgnoreCase))
             {
                 Post("Fetch.continueRequest", new { requestId });
-                return;
+                return true;
             }
             string file = Path.Combine(mappedFolder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/'));
             if (!File.Exists(file))
             {
                 Post("Fetch.fulfillRequest", new { requestId, responseCode = 404, body = "" });
-                return;
+                return false;
             }
             string extension = Path.GetExtension(file).ToLowerInvariant();
             string type = extension == ".html" ? "text/html" : extension == ".js" ? "text/javascript" : extension == ".css" ? "text/css" : "application/octet-stream";
             Post("Fetch.fulfillRequest", new { requestId, responseCode = 200, responseHeaders = new[] { new { name = "Content-Type", value = type } }, body = Convert.ToBase64String(File.ReadAllBytes(file)) });
+            return true;
         }
 
         private async void OnBindingCalled(Dictionary<string, object> parameters)
