@@ -75,6 +75,41 @@ namespace BrineVik.FrameTruth
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool GlobalMemoryStatusEx([In, Out] MemoryStatus status);
 
+        /// <summary>
+        /// WINTRUST_FILE_INFO and WINTRUST_DATA for WinVerifyTrust, which checks that the file's
+        /// content still matches its Authenticode signature. The field order must match the
+        /// native layout.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct TrustFile
+        {
+            public uint Size;
+            public string Path;
+            public IntPtr Handle;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct TrustData
+        {
+            public uint Size;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SipClientData;
+            public uint UiChoice;
+            public uint RevocationChecks;
+            public uint UnionChoice;
+            public IntPtr File;
+            public uint StateAction;
+            public IntPtr StateData;
+            public IntPtr UrlReference;
+            public uint ProvFlags;
+            public uint UiContext;
+            public IntPtr SignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
+
         internal FrameTruthWindow(string smokeResultPath)
         {
             this.smokeResultPath = smokeResultPath;
@@ -428,8 +463,8 @@ namespace BrineVik.FrameTruth
                 if (dialog.ShowDialog(this) != DialogResult.OK) return null;
                 FileInfo selected = new FileInfo(dialog.FileName);
                 // The checks run from cheapest to most costly: file name, then size, then
-                // signature, then chain. A file failing an early check never reaches the network
-                // revocation lookup.
+                // signature, then chain and content. A file failing an early check never
+                // reaches the network revocation lookup.
                 if (!selected.Name.StartsWith("PresentMon", StringComparison.OrdinalIgnoreCase) || !selected.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) throw new Exception("Choose an official PresentMon console executable whose filename begins with PresentMon.");
                 if (selected.Length < 100 * 1024 || selected.Length > 250 * 1024 * 1024) throw new Exception("The selected PresentMon executable has an unexpected size.");
                 X509Certificate signature;
@@ -443,14 +478,28 @@ namespace BrineVik.FrameTruth
                 // confirmed, Build fails and the file is rejected.
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.Online;
                 chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
-                // The signer check is a case-insensitive substring match on the certificate
-                // subject, combined with a chain that builds to a trusted root.
-                if (certificate.Subject.IndexOf("Intel", StringComparison.OrdinalIgnoreCase) < 0 || !chain.Build(certificate)) throw new Exception("PresentMon must have a valid Intel Authenticode signature and trusted certificate chain.");
+                // The signer's common name must be Intel Corporation, the chain must build to a
+                // trusted root, and the file's content must still match its signature.
+                if (!string.Equals(certificate.GetNameInfo(X509NameType.SimpleName, false), "Intel Corporation", StringComparison.OrdinalIgnoreCase) || !chain.Build(certificate) || !HasIntactSignature(selected.FullName)) throw new Exception("PresentMon must have a valid Intel Authenticode signature and trusted certificate chain.");
                 // The path is stored only after every check passes. A failed choice keeps any
                 // earlier accepted executable.
                 presentMonExecutable = selected.FullName;
                 return new Dictionary<string, object> { { "name", selected.Name } };
             }
+        }
+
+        private static bool HasIntactSignature(string path)
+        {
+            IntPtr file = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TrustFile)));
+            try {
+                Marshal.StructureToPtr(new TrustFile { Size = (uint)Marshal.SizeOf(typeof(TrustFile)), Path = path }, file, false);
+                // No user interface (2), no revocation lookup (0), because the chain check above
+                // made it, and a file (1). The action is WINTRUST_ACTION_GENERIC_VERIFY_V2.
+                TrustData data = new TrustData { Size = (uint)Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, RevocationChecks = 0, UnionChoice = 1, File = file };
+                Guid verify = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(new IntPtr(-1), ref verify, ref data) == 0;
+            }
+            finally { Marshal.DestroyStructure(file, typeof(TrustFile)); Marshal.FreeHGlobal(file); }
         }
 
         private async Task<object> RunPresentMonCapture(Dictionary<string, object> options)
