@@ -242,7 +242,7 @@ namespace BrineVik.FrameTruth.Tests
         {
             Assert.Equal("passed", SelfTest(AppDomain.CurrentDomain.BaseDirectory));
             // Without the app folder the page cannot load, and the self-test still reports.
-            string alone = Path.GetDirectoryName(TempFile(Path.Combine("no-app", "FrameTruth.exe"), 0));
+            string alone = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "frame-truth-tests", "no-app")).FullName;
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory)) File.Copy(file, Path.Combine(alone, Path.GetFileName(file)), true);
             Assert.StartsWith("failed: WebView navigation failed", SelfTest(alone));
         }
