@@ -284,9 +284,9 @@ namespace BrineVik.FrameTruth
                     // The script may print text before or after the JSON, so the payload is taken
                     // from the first opening brace to the last closing brace.
                     int start = output.IndexOf('{');
-                    int brace = output.LastIndexOf('}');
-                    if (start < 0 || brace < start) throw new Exception("The audit result could not be read.");
-                    var audit = json.DeserializeObject(output.Substring(start, brace - start + 1));
+                    int end = output.LastIndexOf('}');
+                    if (start < 0 || end < start) throw new Exception("The audit result could not be read.");
+                    var audit = json.DeserializeObject(output.Substring(start, end - start + 1));
                     return new Dictionary<string, object> { { "audit", audit }, { "name", "Fresh Windows PC audit" } };
                 }
             });
@@ -536,11 +536,11 @@ namespace BrineVik.FrameTruth
                     if (process.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(error) ? "PresentMon capture failed." : error.Trim());
                 }
             });
-            FileInfo info2 = new FileInfo(output);
+            FileInfo capture = new FileInfo(output);
             // An empty output and a file over 25 MB are both refused, because the whole CSV is
             // returned to the page in one message.
-            if (!info2.Exists || info2.Length <= 0 || info2.Length > 25 * 1024 * 1024) throw new Exception("The capture was empty or larger than 25 MB.");
-            return new Dictionary<string, object> { { "name", info2.Name }, { "path", info2.FullName }, { "csv", File.ReadAllText(info2.FullName) } };
+            if (!capture.Exists || capture.Length <= 0 || capture.Length > 25 * 1024 * 1024) throw new Exception("The capture was empty or larger than 25 MB.");
+            return new Dictionary<string, object> { { "name", capture.Name }, { "path", capture.FullName }, { "csv", File.ReadAllText(capture.FullName) } };
         }
 
         private async Task<object> RunSupportedAction(Dictionary<string, object> options)
