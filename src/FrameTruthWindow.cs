@@ -343,7 +343,7 @@ namespace BrineVik.FrameTruth
             System.Management.ManagementBaseObject board = FirstWmi("SELECT Manufacturer,Product,Version FROM Win32_BaseBoard");
             System.Management.ManagementBaseObject bios = FirstWmi("SELECT Manufacturer,SMBIOSBIOSVersion,ReleaseDate FROM Win32_BIOS");
             var modules = QueryWmi("SELECT Manufacturer,PartNumber,Capacity,ConfiguredClockSpeed,Speed,DeviceLocator FROM Win32_PhysicalMemory", delegate(System.Management.ManagementBaseObject row) {
-                return (object)new Dictionary<string, object> {
+                return new Dictionary<string, object> {
                     { "manufacturer", WmiValue(row, "Manufacturer") }, { "part_number", Convert.ToString(WmiValue(row, "PartNumber")).Trim() },
                     { "capacity_gb", Math.Round(NumberOrZero(WmiValue(row, "Capacity")) / 1073741824.0, 1) },
                     { "configured_speed_mhz", WmiValue(row, "ConfiguredClockSpeed") }, { "rated_speed_mhz", WmiValue(row, "Speed") }, { "slot", WmiValue(row, "DeviceLocator") }
@@ -352,35 +352,35 @@ namespace BrineVik.FrameTruth
             var gpus = QueryWmi("SELECT Name,DriverVersion,DriverDate,CurrentHorizontalResolution,CurrentVerticalResolution,CurrentRefreshRate FROM Win32_VideoController", delegate(System.Management.ManagementBaseObject row) {
                 double horizontal = NumberOrZero(WmiValue(row, "CurrentHorizontalResolution"));
                 double vertical = NumberOrZero(WmiValue(row, "CurrentVerticalResolution"));
-                return (object)new Dictionary<string, object> {
+                return new Dictionary<string, object> {
                     { "name", WmiValue(row, "Name") }, { "driver_version", WmiValue(row, "DriverVersion") }, { "driver_date", WmiValue(row, "DriverDate") },
                     { "current_resolution", horizontal > 0 && vertical > 0 ? ((int)horizontal).ToString() + "x" + ((int)vertical).ToString() : null },
                     { "current_refresh_hz", WmiValue(row, "CurrentRefreshRate") }
                 };
             });
             var disks = QueryWmi("SELECT Model,InterfaceType,MediaType,Size,Status FROM Win32_DiskDrive", delegate(System.Management.ManagementBaseObject row) {
-                return (object)new Dictionary<string, object> {
+                return new Dictionary<string, object> {
                     { "model", WmiValue(row, "Model") }, { "interface", WmiValue(row, "InterfaceType") }, { "media_type", WmiValue(row, "MediaType") },
                     { "size_gb", Math.Round(NumberOrZero(WmiValue(row, "Size")) / 1073741824.0, 1) }, { "status", WmiValue(row, "Status") }
                 };
             });
             var network = QueryWmi("SELECT Name,Manufacturer,NetConnectionID,Speed FROM Win32_NetworkAdapter WHERE PhysicalAdapter=True AND NetEnabled=True", delegate(System.Management.ManagementBaseObject row) {
-                return (object)new Dictionary<string, object> {
+                return new Dictionary<string, object> {
                     { "name", WmiValue(row, "Name") }, { "manufacturer", WmiValue(row, "Manufacturer") }, { "connection", WmiValue(row, "NetConnectionID") },
                     { "speed_mbps", Math.Round(NumberOrZero(WmiValue(row, "Speed")) / 1000000.0, 0) }
                 };
             });
             var sound = QueryWmi("SELECT Name,Manufacturer,Status FROM Win32_SoundDevice", delegate(System.Management.ManagementBaseObject row) {
-                return (object)new Dictionary<string, object> {
+                return new Dictionary<string, object> {
                     { "name", WmiValue(row, "Name") }, { "manufacturer", WmiValue(row, "Manufacturer") }, { "status", WmiValue(row, "Status") }
                 };
             });
             var drives = new List<object>();
-            foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives()) {
+            foreach (DriveInfo drive in DriveInfo.GetDrives()) {
                 try {
                     // Drives that are not ready or not fixed are skipped, and any drive that
                     // throws while being read is also skipped without stopping the loop.
-                    if (!drive.IsReady || drive.DriveType != System.IO.DriveType.Fixed) continue;
+                    if (!drive.IsReady || drive.DriveType != DriveType.Fixed) continue;
                     drives.Add(new Dictionary<string, object> {
                         { "drive", drive.Name.TrimEnd('\\') }, { "file_system", drive.DriveFormat },
                         { "size_gb", Math.Round(drive.TotalSize / 1073741824.0, 1) },
@@ -412,7 +412,7 @@ namespace BrineVik.FrameTruth
             string windows = os == null ? Environment.OSVersion.VersionString : (Convert.ToString(WmiValue(os, "Caption")) + " " + Convert.ToString(WmiValue(os, "Version"))).Trim();
             var system = new Dictionary<string, object> {
                 { "cpu", processor == null ? Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") : WmiValue(processor, "Name") },
-                { "cpu_details", new Dictionary<string, object> { { "cores", processor == null ? null : WmiValue(processor, "NumberOfCores") }, { "logical_processors", processor == null ? (object)Environment.ProcessorCount : WmiValue(processor, "NumberOfLogicalProcessors") }, { "max_clock_mhz", processor == null ? null : WmiValue(processor, "MaxClockSpeed") }, { "manufacturer", processor == null ? null : WmiValue(processor, "Manufacturer") } } },
+                { "cpu_details", new Dictionary<string, object> { { "cores", processor == null ? null : WmiValue(processor, "NumberOfCores") }, { "logical_processors", processor == null ? Environment.ProcessorCount : WmiValue(processor, "NumberOfLogicalProcessors") }, { "max_clock_mhz", processor == null ? null : WmiValue(processor, "MaxClockSpeed") }, { "manufacturer", processor == null ? null : WmiValue(processor, "Manufacturer") } } },
                 { "manufacturer", computer == null ? null : WmiValue(computer, "Manufacturer") }, { "model", computer == null ? null : WmiValue(computer, "Model") },
                 { "motherboard", new Dictionary<string, object> { { "manufacturer", board == null ? null : WmiValue(board, "Manufacturer") }, { "product", board == null ? null : WmiValue(board, "Product") }, { "version", board == null ? null : WmiValue(board, "Version") } } },
                 { "bios", new Dictionary<string, object> { { "manufacturer", bios == null ? null : WmiValue(bios, "Manufacturer") }, { "version", bios == null ? null : WmiValue(bios, "SMBIOSBIOSVersion") }, { "release_date", bios == null ? null : WmiValue(bios, "ReleaseDate") } } },
